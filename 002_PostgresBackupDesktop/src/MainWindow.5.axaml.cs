@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace PostgresBackup.Desktop;
+
+public partial class MainWindow : Window
+{
+}
