@@ -1,4 +1,5 @@
 using PostgresBackup.Core.Models;
+using PostgresBackup.Core.Offsite;
 using PostgresBackup.Core.Services;
 
 namespace PostgresBackup.Core;
@@ -7,7 +8,8 @@ namespace PostgresBackup.Core;
 /// Runs backup jobs on their schedules and on demand. Every run is recorded in the settings file
 /// (history, the job's last and next run, the scheduled totals) before it is announced, because
 /// the app and the background service both read their history from that file; then the job's
-/// oldest backups beyond its keep rules are deleted.
+/// oldest backups beyond its keep rules are deleted. A successful backup is also copied offsite
+/// when its job has an offsite target.
 /// </summary>
 public class BackupScheduler
 {
@@ -17,6 +19,7 @@ public class BackupScheduler
     private readonly SettingsService _settings;
     private readonly Logger _log;
     private readonly LicenseService _license;
+    private readonly OffsiteService _offsite;
     private CancellationTokenSource? _cts;
     private int _backupsRunning;
     private bool _pauseLogged;
@@ -27,6 +30,7 @@ public class BackupScheduler
         _settings = settings;
         _log = log;
         _license = new LicenseService(settings);
+        _offsite = new OffsiteService(settings, log);
     }
 
     /// <summary>When set, each due job first checks the scheduler switch stored in the settings.</summary>
@@ -235,6 +239,11 @@ public class BackupScheduler
         {
             warnings.Add($"This backup is {TrialSummary.FormatSize(record.SizeBytes)}, much smaller than the previous one ({TrialSummary.FormatSize(previous.SizeBytes)}). Check that no data went missing.");
         }
+
+        // The backup itself succeeded whatever the offsite copy does; its report goes into the record.
+        var offsite = await _offsite.CopyAsync(job, record, progress, ct).ConfigureAwait(false);
+        if (offsite.Note is not null) record.Message += " " + offsite.Note;
+        if (offsite.Warning is not null) warnings.Add(offsite.Warning);
 
         if (warnings.Count > 0) record.Warning = string.Join(" ", warnings);
     }
