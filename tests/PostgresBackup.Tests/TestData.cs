@@ -45,7 +45,10 @@ public sealed class TestData : IDisposable
         using var conn = new NpgsqlConnection(builder.ConnectionString);
         conn.Open();
         using var cmd = new NpgsqlCommand(sql, conn);
-        return cmd.ExecuteScalar();
+        var result = cmd.ExecuteScalar();
+        // A dropped database ends the pooled connections the code under test still holds.
+        if (sql.StartsWith("DROP DATABASE", StringComparison.Ordinal)) NpgsqlConnection.ClearAllPools();
+        return result;
     }
 
     public void Dispose()
