@@ -72,6 +72,25 @@ public class SchedulerTests
     }
 
     [Fact]
+    public async Task Scheduled_runs_pause_once_the_trial_has_ended_while_run_now_still_works()
+    {
+        using var data = new TestData();
+        var database = TestData.CreateDatabase("pgb_trial", rows: 1);
+        var job = new BackupJob { Id = "job", Name = "Trial", ConnectionId = "server", DatabaseName = database, BackupFolder = data.Folder, NextRun = DateTime.Now.AddMinutes(-1) };
+        data.Settings.Update(s => { s.SchedulerEnabled = true; s.Connections.Add(TestData.Server()); s.Jobs.Add(job); });
+        File.WriteAllText(Path.Combine(data.Folder, "license.json"), $$"""{ "TrialStartedUtc": "{{DateTime.UtcNow.AddDays(-15):O}}", "InstallId": "x" }""");
+        var scheduler = new BackupScheduler(new PostgresService(data.Log), data.Settings, data.Log);
+
+        scheduler.Start();
+        await Task.Delay(1500);
+        scheduler.Stop();
+
+        Assert.Empty(data.Settings.Load().BackupHistory);
+        Assert.Contains(data.Log.ReadRecentFromFiles(20), e => e.Message.Contains("paused"));
+        Assert.True((await scheduler.RunNowAsync(job, null, CancellationToken.None)).Succeeded);
+    }
+
+    [Fact]
     public async Task Run_now_reports_a_missing_server_as_a_failed_record()
     {
         using var data = new TestData();
