@@ -29,6 +29,9 @@ public class PostgresService
         return builder.ConnectionString;
     }
 
+    /// <summary>The key/value form a connection is stored in; a pasted postgresql:// URI is converted.</summary>
+    public static string Normalize(string connectionString) => Builder(connectionString).ConnectionString;
+
     /// <summary>"host:port", with no credentials.</summary>
     public static string DescribeServer(string connectionString)
     {

@@ -85,7 +85,7 @@ namespace PostgresBackup.Desktop.Mvvm
         {
             OffsiteKind.Folder => "Subfolder for this job (optional)",
             OffsiteKind.Sftp => "Remote folder for this job (optional; relative to the login's home, or absolute with a leading /)",
-            OffsiteKind.Azure => "Folder in the container for this job (optional)",
+            OffsiteKind.AzureBlob => "Folder in the container for this job (optional)",
             _ => "Folder in the bucket for this job (optional)",
         };
 
@@ -307,7 +307,7 @@ namespace PostgresBackup.Desktop.Mvvm
         public int RunAtMinute { get => _runAtMinute; set => SetProperty(ref _runAtMinute, value); }
 
         /// <summary>What goes into <see cref="BackupJob.Schedule"/>.</summary>
-        public BackupSchedule Schedule => !UseFixedTime ? BackupSchedule.EveryNHours
+        public BackupSchedule Schedule => !UseFixedTime ? BackupSchedule.Interval
             : RunAtHour == EveryHour ? BackupSchedule.Hourly
             : BackupSchedule.Daily;
 
@@ -316,7 +316,7 @@ namespace PostgresBackup.Desktop.Mvvm
         /// daily.
         /// </summary>
         public bool RunsMoreThanDaily => Schedule == BackupSchedule.Hourly ||
-                                        (Schedule == BackupSchedule.EveryNHours && IntervalHours < 24);
+                                        (Schedule == BackupSchedule.Interval && IntervalHours < 24);
         public bool FrequentBackupsAllowed
         {
             get => _frequentBackupsAllowed;
@@ -368,9 +368,9 @@ namespace PostgresBackup.Desktop.Mvvm
             KeepHourly = job.KeepHourly; KeepDaily = job.KeepDaily;
             KeepWeekly = job.KeepWeekly; KeepMonthly = job.KeepMonthly; KeepYearly = job.KeepYearly;
             IntervalHours = job.IntervalHours;
-            // Every schedule type except EveryNHours is shown as "at a fixed time". The hour then
+            // Every schedule type except Interval is shown as "at a fixed time". The hour then
             // tells Hourly apart from Daily.
-            UseFixedTime = job.Schedule != BackupSchedule.EveryNHours;
+            UseFixedTime = job.Schedule != BackupSchedule.Interval;
             // Hourly maps to the EveryHour entry. Other stored hours are clamped into 0-23 so they
             // always match an entry of HourOptions. For example, 25 becomes 23.
             RunAtHour = job.Schedule == BackupSchedule.Hourly ? EveryHour : Math.Clamp(job.RunAtHour, 0, 23);
@@ -440,7 +440,7 @@ namespace PostgresBackup.Desktop.Mvvm
             job.IntervalHours = IntervalHours;
             job.Schedule = Schedule;
             // RunAtHour is only written for Daily, so the EveryHour sentinel never reaches the
-            // saved job. Hourly and EveryNHours jobs keep whatever hour they held before.
+            // saved job. Hourly and Interval jobs keep whatever hour they held before.
             if (Schedule == BackupSchedule.Daily) job.RunAtHour = RunAtHour;
             job.RunAtMinute = RunAtMinute;
             // Must stay last: the next run is computed from the job's schedule fields, which are

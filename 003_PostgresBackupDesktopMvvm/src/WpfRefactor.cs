@@ -76,7 +76,7 @@ public interface IDialogs
 
     string PickFolder(string title, string initialDirectory);
 
-    string PickFile(string title, IReadOnlyList<FileFilter> filters, string initialDirectory);
+    string PickFile(string title, IReadOnlyList<FileFilter> filters, string? initialDirectory = null);
 }
 
 public interface IWindows

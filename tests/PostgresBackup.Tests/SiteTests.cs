@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using PostgresBackup.Core.Services;
 using PostgresBackup.Stubs;
 
@@ -17,11 +15,7 @@ public sealed class SiteTests : IDisposable
         _manifest = Path.Combine(_data.Folder, "manifest.json");
         File.WriteAllText(Path.Combine(_data.Folder, "PostgresBackup-1.5.0.exe"), "installer bytes");
         WriteManifest("1.5.0");
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _site = new SiteStandIn(_manifest, port);
+        _site = new SiteStandIn(_manifest, TestData.FreePort());
         Environment.SetEnvironmentVariable(LicenseService.SiteUrlVariable, _site.Url);
     }
 

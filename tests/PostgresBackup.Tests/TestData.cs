@@ -39,6 +39,16 @@ public sealed class TestData : IDisposable
         return name;
     }
 
+    /// <summary>A loopback port nothing listens on right now.</summary>
+    public static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     public static object? Sql(string sql, string database = "postgres")
     {
         var builder = new NpgsqlConnectionStringBuilder(ServerConnectionString) { Database = database, Pooling = false };
