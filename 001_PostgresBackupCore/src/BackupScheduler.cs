@@ -172,9 +172,10 @@ public class BackupScheduler
                 Scheduled = scheduled,
                 Message = string.Empty,
             };
+            var shrank = false;
             try
             {
-                await BackupAsync(job, record, progress, ct).ConfigureAwait(false);
+                shrank = await BackupAsync(job, record, progress, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
@@ -189,7 +190,7 @@ public class BackupScheduler
             }
             record.FinishedAt = DateTime.Now;
 
-            var pruned = Record(job, record);
+            var pruned = Record(job, record, prune: !shrank);
             if (record.Succeeded) _log.Info("Backup", $"Job '{job.Name}': {record.Message}");
             else _log.Error("Backup", $"Job '{job.Name}' failed: {record.Message}");
             if (record.HasWarning) _log.Warn("Backup", $"Job '{job.Name}': {record.Warning}");
@@ -204,7 +205,8 @@ public class BackupScheduler
         }
     }
 
-    private async Task BackupAsync(BackupJob job, BackupRecord record, IProgress<string>? progress, CancellationToken ct)
+    /// <summary>Takes the backup into the record; true when it came out suspiciously small.</summary>
+    private async Task<bool> BackupAsync(BackupJob job, BackupRecord record, IProgress<string>? progress, CancellationToken ct)
     {
         var settings = _settings.Load();
         var connection = settings.Connections.FirstOrDefault(c => c.Id == job.ConnectionId)
@@ -221,7 +223,7 @@ public class BackupScheduler
         var result = await _service.BackupAsync(target, file, progress, ct).ConfigureAwait(false);
         record.Succeeded = result.Succeeded;
         record.Message = result.Message;
-        if (!result.Succeeded) return;
+        if (!result.Succeeded) return false;
         record.FilePath = file;
         record.SizeBytes = new FileInfo(file).Length;
 
@@ -233,12 +235,12 @@ public class BackupScheduler
         }
 
         // A backup much smaller than the last good one often means data went missing.
+        // Older backups are then kept this time, in case they hold what this one lacks.
         var previous = settings.BackupHistory.FirstOrDefault(r => r.JobId == job.Id && r.Succeeded && r.SizeBytes > 0);
-        if (previous is not null && job.ShrinkWarningPercent > 0 &&
-            record.SizeBytes * 100 < previous.SizeBytes * (100L - job.ShrinkWarningPercent))
-        {
-            warnings.Add($"This backup is {TrialSummary.FormatSize(record.SizeBytes)}, much smaller than the previous one ({TrialSummary.FormatSize(previous.SizeBytes)}). Check that no data went missing.");
-        }
+        var shrank = previous is not null && job.ShrinkWarningPercent > 0 &&
+                     record.SizeBytes * 100 < previous.SizeBytes * (100L - job.ShrinkWarningPercent);
+        if (shrank)
+            warnings.Add($"This backup is {TrialSummary.FormatSize(record.SizeBytes)}, much smaller than the previous one ({TrialSummary.FormatSize(previous!.SizeBytes)}). Check that no data went missing; older backups were not deleted this time.");
 
         // The backup itself succeeded whatever the offsite copy does; its report goes into the record.
         var offsite = await _offsite.CopyAsync(job, record, progress, ct).ConfigureAwait(false);
@@ -246,6 +248,7 @@ public class BackupScheduler
         if (offsite.Warning is not null) warnings.Add(offsite.Warning);
 
         if (warnings.Count > 0) record.Warning = string.Join(" ", warnings);
+        return shrank;
     }
 
     /// <summary>
@@ -253,7 +256,7 @@ public class BackupScheduler
     /// scheduled runs) the totals, and deletes the backups the keep rules no longer want, all in
     /// one update of the settings file. Returns the records whose files were deleted.
     /// </summary>
-    private List<BackupRecord> Record(BackupJob job, BackupRecord record)
+    private List<BackupRecord> Record(BackupJob job, BackupRecord record, bool prune)
     {
         var pruned = new List<BackupRecord>();
         var frequent = _license.FrequentBackupsAllowed;
@@ -261,7 +264,7 @@ public class BackupScheduler
         {
             s.BackupHistory.Insert(0, record);
             var stored = s.Jobs.FirstOrDefault(j => j.Id == job.Id) ?? job;
-            if (record.Succeeded)
+            if (record.Succeeded && prune)
             {
                 foreach (var old in RetentionPolicy.SelectExpired(stored, s.BackupHistory.Where(r => r.JobId == job.Id)))
                 {

@@ -91,6 +91,28 @@ public class SchedulerTests
     }
 
     [Fact]
+    public async Task A_backup_much_smaller_than_the_last_is_flagged_and_keeps_the_older_ones()
+    {
+        using var data = new TestData();
+        var database = TestData.CreateDatabase("pgb_shrink", rows: 1);
+        var old = Path.Combine(data.Folder, "Shrink_old.backup");
+        File.WriteAllText(old, "old");
+        var job = new BackupJob { Id = "job", Name = "Shrink", ConnectionId = "server", DatabaseName = database, BackupFolder = data.Folder, MaxFilesToKeep = 1 };
+        data.Settings.Update(s =>
+        {
+            s.Connections.Add(TestData.Server());
+            s.Jobs.Add(job);
+            s.BackupHistory.Add(new BackupRecord { JobId = "job", FilePath = old, Succeeded = true, SizeBytes = 1L << 30, StartedAt = DateTime.Now.AddDays(-1), Message = "" });
+        });
+
+        var record = await new BackupScheduler(new PostgresService(data.Log), data.Settings, data.Log).RunNowAsync(job, null, CancellationToken.None);
+
+        Assert.True(record.HasWarning);
+        Assert.True(File.Exists(old));
+        Assert.Equal(2, data.Settings.Load().BackupHistory.Count);
+    }
+
+    [Fact]
     public async Task Run_now_reports_a_missing_server_as_a_failed_record()
     {
         using var data = new TestData();
