@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
+using PostgresBackup.Desktop.Mvvm;
 
 namespace PostgresBackup.Desktop;
 
@@ -19,7 +20,7 @@ public static class BackgroundService
     /// The service executable ships in the same folder as the app.
     /// </summary>
     public static string ServiceExePath =>
-        Path.Combine(AppContext.BaseDirectory, "PostgresBackup.Service.exe");
+        Path.Combine(System.AppContext.BaseDirectory, "PostgresBackup.Service.exe");
 
     /// <summary>The service executable shipped beside this app.</summary>
     public static bool ServiceExeAvailable => File.Exists(ServiceExePath);

@@ -3,7 +3,6 @@ using Avalonia.Interactivity;
 using PostgresBackup.Core.Models;
 using PostgresBackup.Desktop.Dialogs;
 using PostgresBackup.Desktop.Mvvm;
-using PostgresBackup.Desktop.Mvvm.UiServices;
 
 namespace PostgresBackup.Desktop;
 

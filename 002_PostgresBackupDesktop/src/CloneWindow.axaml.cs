@@ -35,8 +35,8 @@ public partial class CloneWindow : DialogWindow
         _closeGuard.OnClosing(
             e,
             vm.IsBusy,
-            busyTitle: "Clone in progress",
-            busyContent: "The clone is still running.\n\nClosing this window will cancel it. The target database may be left only partly copied; run the clone again to complete it.",
+            title: "Clone in progress",
+            message: "The clone is still running.\n\nClosing this window will cancel it. The target database may be left only partly copied; run the clone again to complete it.",
             cancelAndWait: () => vm.CancelAndWaitAsync(System.TimeSpan.FromSeconds(15)));
     }
 

@@ -1,5 +1,7 @@
 using System.ComponentModel;
-using System.Windows;
+using Avalonia.Controls;
+using PostgresBackup.Desktop.Dialogs;
+using PostgresBackup.Desktop.Mvvm;
 
 namespace PostgresBackup.Desktop;
 
@@ -25,15 +27,14 @@ public sealed class CloseWhileBusyGuard
         if (_confirmed || !isBusy)
             return;
 
-        // Set before the first await, because WPF reads e.Cancel as soon as this async void method
-        // yields.
+        // Set before the first await, because the window reads e.Cancel as soon as this async void
+        // method yields.
         e.Cancel = true;
         // A second close request during cancellation is refused without asking again.
         if (_cancelling)
             return;
 
-        if (MessageBox.Show(_window, $"{message}\n\nClose anyway?", title,
-                MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
+        if (!MessageBoxWindow.Confirm($"{message}\n\nClose anyway?", title, DialogIcon.Warning, defaultNo: true, owner: _window))
             return;
 
         _cancelling = true;

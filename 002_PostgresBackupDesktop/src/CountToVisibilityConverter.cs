@@ -1,12 +1,11 @@
 using System.Globalization;
-using System.Windows;
-using System.Windows.Data;
+using Avalonia.Data.Converters;
 
 namespace PostgresBackup.Desktop;
 
 public class CountToVisibilityConverter : IValueConverter
 {
-    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
         // Anything that is not a positive int counts as zero, so null or a long value stays
         // hidden.
@@ -17,9 +16,9 @@ public class CountToVisibilityConverter : IValueConverter
         {
             visible = !visible;
         }
-        return visible ? Visibility.Visible : Visibility.Collapsed;
+        return visible;
     }
 
-    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
         => throw new NotSupportedException();
 }

@@ -1,11 +1,11 @@
 using System.Globalization;
-using System.Windows.Data;
+using Avalonia.Data.Converters;
 
 namespace PostgresBackup.Desktop;
 
 public class FileSizeConverter : IValueConverter
 {
-    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
         // A null value becomes 0, so it shows as a dash like a zero size.
         var bytes = System.Convert.ToDouble(value ?? 0, CultureInfo.InvariantCulture);
@@ -27,6 +27,6 @@ public class FileSizeConverter : IValueConverter
         return index == 0 ? $"{bytes:F0} {units[index]}" : $"{bytes:F1} {units[index]}";
     }
 
-    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
         => throw new NotSupportedException();
 }

@@ -40,7 +40,7 @@ public partial class OffsiteDestinationEditWindow : DialogWindow
             [
                 new FileFilter("All files (*.*)", "*.*"),
                 new FileFilter("PuTTY keys (*.ppk)", "*.ppk")
-            ]);
+            ], null);
 
         if (file is not null)
             model.SftpPrivateKeyPath = file;

@@ -6,7 +6,6 @@ using Avalonia.Markup.Xaml;
 using PostgresBackup.Core.Services;
 using PostgresBackup.Desktop.Dialogs;
 using PostgresBackup.Desktop.Mvvm;
-using PostgresBackup.Desktop.Mvvm.UiServices;
 
 namespace PostgresBackup.Desktop;
 
@@ -71,7 +70,7 @@ public partial class RelocateBackupWindow : DialogWindow
         // The picked file may not be this backup's: its size differs.
         if (File.Exists(destination) && _vm.SizeLooksWrong(destination) && !MessageBoxWindow.Confirm(
                 $"{Path.GetFileName(destination)} isn't the size this backup was when it was taken, so it may be a different file.\n\nUse it anyway?",
-                "Change backup location", DialogIcon.Warning, center: this))
+                "Change backup location", DialogIcon.Warning, owner: this))
             return;
 
         // IsBusy is set before the await: OnClosing then refuses to close, and a second Save click

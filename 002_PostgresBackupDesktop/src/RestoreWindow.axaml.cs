@@ -30,8 +30,8 @@ public partial class RestoreWindow : Dialogs.DialogWindow
             e,
             vm.IsBusy,
             title: "Restore in progress",
-            body: "The restore is still running.\n\nClosing this window will cancel it. The target database may be left only partly restored; run the restore again to complete it.",
-            cancelAndWaitAsync: () => vm.CancelAndWaitAsync(System.TimeSpan.FromSeconds(15)));
+            message: "The restore is still running.\n\nClosing this window will cancel it. The target database may be left only partly restored; run the restore again to complete it.",
+            cancelAndWait: () => vm.CancelAndWaitAsync(System.TimeSpan.FromSeconds(15)));
     }
 
     private void Restore_Click(object? sender, RoutedEventArgs e) =>

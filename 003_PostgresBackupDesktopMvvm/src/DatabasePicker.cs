@@ -56,7 +56,17 @@ public class DatabasePicker : ViewModelBase
     public bool IsLoadingDatabases { get => _isLoadingDatabases; private set => SetProperty(ref _isLoadingDatabases, value); }
 
     /// <summary>Why the list couldn't be read, or empty.</summary>
-    public string DatabaseLoadError { get => _databaseLoadError; private set => SetProperty(ref _databaseLoadError, value); }
+    public string DatabaseLoadError
+    {
+        get => _databaseLoadError;
+        private set { if (SetProperty(ref _databaseLoadError, value)) OnPropertyChanged(nameof(HideNewDbEntry)); }
+    }
+
+    /// <summary>
+    /// True when the database is typed rather than only picked from the list: where a new one may
+    /// be created, where it may be left blank, or when the server wouldn't list its databases.
+    /// </summary>
+    public bool HideNewDbEntry => CreateMissingTarget || !_databaseRequired || DatabaseLoadError.Length > 0;
 
     /// <summary>A typed name that isn't on the server, where that is allowed.</summary>
     public bool IsNewDatabase => CreateMissingTarget && DatabaseName.Trim().Length > 0 && !IsLoadingDatabases
