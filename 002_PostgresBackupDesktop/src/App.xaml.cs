@@ -20,8 +20,13 @@ public partial class App : Application
     public override void OnFrameworkInitializationCompleted()
     {
         base.OnFrameworkInitializationCompleted();
-        if (ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop)
-            return;
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            Start(desktop);
+    }
+
+    /// <summary>Builds the app and opens its main window (or its tray icon) under a desktop lifetime.</summary>
+    public void Start(IClassicDesktopStyleApplicationLifetime desktop)
+    {
 
         // Instances are per settings file, not per machine. Launching with another
         // settings path runs a second profile alongside the first one.

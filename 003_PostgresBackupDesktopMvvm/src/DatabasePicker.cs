@@ -69,7 +69,7 @@ public class DatabasePicker : ViewModelBase
     public bool HideNewDbEntry => CreateMissingTarget || !_databaseRequired || DatabaseLoadError.Length > 0;
 
     /// <summary>A typed name that isn't on the server, where that is allowed.</summary>
-    public bool IsNewDatabase => CreateMissingTarget && DatabaseName.Trim().Length > 0 && !IsLoadingDatabases
+    public bool IsNewDatabase => CreateMissingTarget && Server is not null && DatabaseName.Trim().Length > 0 && !IsLoadingDatabases
                                  && !Databases.Contains(DatabaseName.Trim(), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>

@@ -30,7 +30,7 @@ public class AppSettings
     /// <summary>The keys of the notices already shown (see <see cref="Services.Notices"/>), so each one appears once.</summary>
     public List<string> ShownNotices { get; set; } = new();
 
-    public string DefaultBackupFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "PostgresBackup");
+    public string DefaultBackupFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "PostgresBackup");
     public int DefaultMaxFilesToKeep { get; set; } = 7;
     public double DefaultIntervalHours { get; set; } = 24;
 }

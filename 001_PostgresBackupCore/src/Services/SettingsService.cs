@@ -23,7 +23,7 @@ public sealed class SettingsService
             ? Path.GetFullPath(fromEnvironment)
             : Path.Combine(Environment.GetFolderPath(OperatingSystem.IsWindows()
                 ? Environment.SpecialFolder.CommonApplicationData
-                : Environment.SpecialFolder.ApplicationData), "PostgresBackup");
+                : Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "PostgresBackup");
     }
 
     public string DataDirectory { get; }
