@@ -36,8 +36,8 @@ public partial class App : Application
         {
             // Something else already has the settings file open. It has been asked to come to
             // the front; quietly leave, rather than running two schedulers that
-            // each back up every job.
-            desktop.Shutdown();
+            // each back up every job. The main loop has not started yet, so the shutdown waits for it.
+            Dispatcher.UIThread.Post(() => desktop.Shutdown());
             return;
         }
 
