@@ -1,4 +1,3 @@
-using System.Net;
 using System.Xml.Linq;
 using PostgresBackup.Core.Models;
 
@@ -73,23 +72,6 @@ public sealed class AzureBlobStore : IOffsiteStore
         request.Headers.TryAddWithoutValidation("x-ms-version", ApiVersion);
         if (blockBlob) request.Headers.TryAddWithoutValidation("x-ms-blob-type", "BlockBlob");
 
-        HttpResponseMessage response;
-        try
-        {
-            response = await OffsiteStores.Http.SendAsync(request, ct).ConfigureAwait(false);
-        }
-        catch (HttpRequestException ex)
-        {
-            throw new OffsiteException($"Couldn't reach {uri.Host}: {ex.Message}");
-        }
-        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
-        {
-            throw new OffsiteException($"{uri.Host} didn't answer in time.");
-        }
-
-        if (response.IsSuccessStatusCode || (method == HttpMethod.Delete && response.StatusCode == HttpStatusCode.NotFound))
-            return response;
-        using (response)
-            throw new OffsiteException(await OffsiteStores.DescribeErrorAsync(response, ct).ConfigureAwait(false));
+        return await OffsiteStores.SendAsync(request, ct).ConfigureAwait(false);
     }
 }

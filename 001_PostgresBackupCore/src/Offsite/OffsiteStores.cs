@@ -76,6 +76,33 @@ public static class OffsiteStores
     }
 
     /// <summary>
+    /// Sends one request with the shared client. A refusal, a network error or a time-out becomes an
+    /// <see cref="OffsiteException"/>; a delete of something missing counts as done.
+    /// </summary>
+    internal static async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        var host = request.RequestUri!.Host;
+        HttpResponseMessage response;
+        try
+        {
+            response = await Http.SendAsync(request, ct).ConfigureAwait(false);
+        }
+        catch (HttpRequestException ex)
+        {
+            throw new OffsiteException($"Couldn't reach {host}: {ex.Message}");
+        }
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
+        {
+            throw new OffsiteException($"{host} didn't answer in time.");
+        }
+
+        if (response.IsSuccessStatusCode || (request.Method == HttpMethod.Delete && response.StatusCode == System.Net.HttpStatusCode.NotFound))
+            return response;
+        using (response)
+            throw new OffsiteException(await DescribeErrorAsync(response, ct).ConfigureAwait(false));
+    }
+
+    /// <summary>
     /// A short description of a failed response: the XML Code and Message when the body
     /// has them, otherwise the bare status.
     /// </summary>

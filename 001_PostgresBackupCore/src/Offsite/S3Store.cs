@@ -1,4 +1,3 @@
-using System.Net;
 using System.Xml.Linq;
 using PostgresBackup.Core.Models;
 
@@ -113,23 +112,6 @@ public sealed class S3Store : IOffsiteStore
             payloadHash, _target.S3AccessKeyId.Trim(), _target.S3SecretAccessKey.Trim(), _target.S3Region.Trim(), now));
         if (body is not null) request.Content = new ByteArrayContent(body, 0, length);
 
-        HttpResponseMessage response;
-        try
-        {
-            response = await OffsiteStores.Http.SendAsync(request, ct).ConfigureAwait(false);
-        }
-        catch (HttpRequestException ex)
-        {
-            throw new OffsiteException($"Couldn't reach {_endpoint.Host}: {ex.Message}");
-        }
-        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
-        {
-            throw new OffsiteException($"{_endpoint.Host} didn't answer in time.");
-        }
-
-        if (response.IsSuccessStatusCode || (method == HttpMethod.Delete && response.StatusCode == HttpStatusCode.NotFound))
-            return response;
-        using (response)
-            throw new OffsiteException(await OffsiteStores.DescribeErrorAsync(response, ct).ConfigureAwait(false));
+        return await OffsiteStores.SendAsync(request, ct).ConfigureAwait(false);
     }
 }
