@@ -2,6 +2,8 @@
 // other system. "Installing" or starting the background service runs the built service program
 // (PostgresBackup.Service.dll, shipped beside the app) as a child process with the same data
 // folder; stopping or removing it ends that process, and the state shown is that process's.
+// As a service manager would, it keeps that state across app restarts in "service.pid" in the
+// data folder: no file = not installed; a live process with the id it holds = running.
 // Deleted backups are moved into a "trash" folder inside the data folder.
 using System.Diagnostics;
 using PostgresBackup.Desktop.Mvvm;
@@ -11,10 +13,24 @@ namespace PostgresBackup.Stubs;
 public sealed class ServiceHostStandIn : IPlatform
 {
     private readonly string _dataDirectory;
-    private Process? _service;
-    private bool _installed;
 
     public ServiceHostStandIn(string dataDirectory) => _dataDirectory = dataDirectory;
+
+    private string PidFile => Path.Combine(_dataDirectory, "service.pid");
+
+    private bool Installed => File.Exists(PidFile);
+
+    /// <summary>The running service process the pid file names, or null.</summary>
+    private Process? RunningService()
+    {
+        if (!Installed || !int.TryParse(File.ReadAllText(PidFile), out var id)) return null;
+        try
+        {
+            var process = Process.GetProcessById(id);
+            return process.HasExited ? null : process;
+        }
+        catch (ArgumentException) { return null; }
+    }
 
     private static string ServiceDll => Path.Combine(System.AppContext.BaseDirectory, "PostgresBackup.Service.dll");
 
@@ -23,19 +39,19 @@ public sealed class ServiceHostStandIn : IPlatform
     public string? LastServiceError { get; private set; }
 
     public BackgroundServiceState GetServiceState() =>
-        !_installed ? BackgroundServiceState.NotInstalled
-        : _service is { HasExited: false } ? BackgroundServiceState.Running
+        !Installed ? BackgroundServiceState.NotInstalled
+        : RunningService() is not null ? BackgroundServiceState.Running
         : BackgroundServiceState.Stopped;
 
     public Task<bool> InstallServiceAsync()
     {
-        _installed = true;
+        if (!Installed) File.WriteAllText(PidFile, "");
         return StartServiceAsync();
     }
 
     public Task<bool> StartServiceAsync()
     {
-        if (_service is { HasExited: false }) return Task.FromResult(true);
+        if (RunningService() is not null) return Task.FromResult(true);
         try
         {
             var info = new ProcessStartInfo(Environment.ProcessPath ?? "dotnet") { UseShellExecute = false };
@@ -44,9 +60,10 @@ public sealed class ServiceHostStandIn : IPlatform
                 info.FileName = "dotnet";
             info.ArgumentList.Add(ServiceDll);
             info.Environment["POSTGRESBACKUP_DATA"] = _dataDirectory;
-            _service = Process.Start(info);
+            var service = Process.Start(info);
+            File.WriteAllText(PidFile, service?.Id.ToString() ?? "");
             LastServiceError = null;
-            return Task.FromResult(_service is not null);
+            return Task.FromResult(service is not null);
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
@@ -58,7 +75,7 @@ public sealed class ServiceHostStandIn : IPlatform
     /// <summary>Asks the service to stop as the service manager would, giving a running backup time to end.</summary>
     public async Task<bool> StopServiceAsync()
     {
-        if (_service is not { HasExited: false } service) return true;
+        if (RunningService() is not { } service) return true;
         try
         {
             Process.Start("kill", ["-TERM", service.Id.ToString()])?.WaitForExit();
@@ -75,7 +92,7 @@ public sealed class ServiceHostStandIn : IPlatform
     public async Task<bool> UninstallServiceAsync()
     {
         await StopServiceAsync();
-        _installed = false;
+        File.Delete(PidFile);
         return true;
     }
 
