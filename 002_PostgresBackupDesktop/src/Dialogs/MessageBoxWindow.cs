@@ -32,15 +32,23 @@ public static class MessageBoxWindow
             buttons.Children.Add(button);
             return button;
         }
+        Button focused;
         if (question)
         {
-            Add("Yes", true, !defaultNo);
-            Add("No", false, defaultNo);
+            var yes = Add("Yes", true, !defaultNo);
+            var no = Add("No", false, defaultNo);
+            focused = defaultNo ? no : yes;
         }
         else
         {
-            Add("OK", true, true);
+            focused = Add("OK", true, true);
         }
+        // The box takes the keyboard on its default button, so Return and Escape answer it.
+        window.Opened += (_, _) =>
+        {
+            window.Activate();
+            focused.Focus();
+        };
 
         var glyph = icon switch
         {
