@@ -98,11 +98,8 @@ public class PostgresService
     public async Task<List<string>> ListDatabasesAsync(DatabaseConnection connection, CancellationToken ct)
     {
         await using var conn = await OpenAsync(connection, ct).ConfigureAwait(false);
-        await using var cmd = new NpgsqlCommand("SELECT datname FROM pg_database WHERE datallowconn AND NOT datistemplate ORDER BY datname", conn);
-        await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
-        var names = new List<string>();
-        while (await reader.ReadAsync(ct).ConfigureAwait(false)) names.Add(reader.GetString(0));
-        return names;
+        var rows = await ListAsync(conn, "SELECT datname FROM pg_database WHERE datallowconn AND NOT datistemplate ORDER BY datname", ct).ConfigureAwait(false);
+        return rows.Select(r => r.Name).ToList();
     }
 
     /// <summary>The server's version, e.g. "16.4", or null when it can't be asked.</summary>
@@ -175,17 +172,17 @@ public class PostgresService
         {
             progress?.Report($"Deleting everything in {database}…");
             await using var conn = await OpenAsync(target, ct).ConfigureAwait(false);
-            var schemas = new List<string>();
-            await using (var list = new NpgsqlCommand("SELECT nspname FROM pg_namespace WHERE nspname NOT LIKE 'pg\\_%' AND nspname <> 'information_schema'", conn))
-            await using (var reader = await list.ExecuteReaderAsync(ct).ConfigureAwait(false))
-                while (await reader.ReadAsync(ct).ConfigureAwait(false)) schemas.Add(reader.GetString(0));
-            var sql = string.Concat(schemas.Select(n => $"DROP SCHEMA {QuoteIdentifier(n)} CASCADE; ")) + "CREATE SCHEMA public;";
+            var schemas = await ListAsync(conn, "SELECT nspname FROM pg_namespace WHERE nspname " + string.Format(UserSchemas, "nspname"), ct).ConfigureAwait(false);
+            var sql = string.Concat(schemas.Select(n => $"DROP SCHEMA {QuoteIdentifier(n.Name)} CASCADE; ")) + "CREATE SCHEMA public;";
             await using var wipe = new NpgsqlCommand(sql, conn);
             await wipe.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
             _log.Info("Restore", $"Deleted everything in {database} before restoring.");
         }
         return null;
     }
+
+    /// <summary>The condition a schema-name column {0} meets when the schema is the user's, not the system's.</summary>
+    private const string UserSchemas = "NOT LIKE 'pg\\_%' AND {0} <> 'information_schema'";
 
     private static string QuoteIdentifier(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
@@ -306,23 +303,22 @@ public class PostgresService
     {
         await using var from = await OpenAsync(source, ct).ConfigureAwait(false);
         await using var to = await OpenAsync(target, ct).ConfigureAwait(false);
-        const string userSchemas = "NOT LIKE 'pg\\_%' AND {0} <> 'information_schema'";
 
-        var schemas = await ListAsync(from, "SELECT nspname FROM pg_namespace WHERE nspname " + string.Format(userSchemas, "nspname"), ct).ConfigureAwait(false);
-        var sequences = await ListAsync(from, "SELECT format('%I.%I', schemaname, sequencename), last_value::text FROM pg_sequences WHERE schemaname " + string.Format(userSchemas, "schemaname"), ct).ConfigureAwait(false);
+        var schemas = await ListAsync(from, "SELECT nspname FROM pg_namespace WHERE nspname " + string.Format(UserSchemas, "nspname"), ct).ConfigureAwait(false);
+        var sequences = await ListAsync(from, "SELECT format('%I.%I', schemaname, sequencename), last_value::text FROM pg_sequences WHERE schemaname " + string.Format(UserSchemas, "schemaname"), ct).ConfigureAwait(false);
         var tables = await ListAsync(from,
             "SELECT format('%I.%I', n.nspname, c.relname), string_agg(format('%I %s%s%s', a.attname, format_type(a.atttypid, a.atttypmod), " +
             "CASE WHEN d.adbin IS NULL THEN '' ELSE ' DEFAULT ' || pg_get_expr(d.adbin, d.adrelid) END, CASE WHEN a.attnotnull THEN ' NOT NULL' ELSE '' END), ', ' ORDER BY a.attnum) " +
             "FROM pg_class c JOIN pg_namespace n ON n.oid = c.relnamespace JOIN pg_attribute a ON a.attrelid = c.oid AND a.attnum > 0 AND NOT a.attisdropped " +
-            "LEFT JOIN pg_attrdef d ON d.adrelid = c.oid AND d.adnum = a.attnum WHERE c.relkind = 'r' AND n.nspname " + string.Format(userSchemas, "n.nspname") +
+            "LEFT JOIN pg_attrdef d ON d.adrelid = c.oid AND d.adnum = a.attnum WHERE c.relkind = 'r' AND n.nspname " + string.Format(UserSchemas, "n.nspname") +
             " GROUP BY n.nspname, c.relname ORDER BY 1", ct).ConfigureAwait(false);
         // Foreign keys come last, once every table they point at has its keys.
         var constraints = await ListAsync(from,
             "SELECT format('ALTER TABLE %I.%I ADD CONSTRAINT %I %s', n.nspname, c.relname, k.conname, pg_get_constraintdef(k.oid)), '' " +
             "FROM pg_constraint k JOIN pg_class c ON c.oid = k.conrelid JOIN pg_namespace n ON n.oid = c.relnamespace " +
-            "WHERE k.contype IN ('p', 'u', 'c', 'f') AND n.nspname " + string.Format(userSchemas, "n.nspname") + " ORDER BY k.contype = 'f', 1", ct).ConfigureAwait(false);
+            "WHERE k.contype IN ('p', 'u', 'c', 'f') AND n.nspname " + string.Format(UserSchemas, "n.nspname") + " ORDER BY k.contype = 'f', 1", ct).ConfigureAwait(false);
         var indexes = await ListAsync(from,
-            "SELECT i.indexdef, '' FROM pg_indexes i WHERE i.schemaname " + string.Format(userSchemas, "i.schemaname") +
+            "SELECT i.indexdef, '' FROM pg_indexes i WHERE i.schemaname " + string.Format(UserSchemas, "i.schemaname") +
             " AND NOT EXISTS (SELECT 1 FROM pg_constraint k WHERE k.conname = i.indexname AND k.connamespace = i.schemaname::regnamespace)", ct).ConfigureAwait(false);
 
         var ddl = string.Concat(schemas.Select(s => $"CREATE SCHEMA IF NOT EXISTS {QuoteIdentifier(s.Name)}; "))
