@@ -26,9 +26,9 @@ public partial class MainWindow : Window
         if (DataContext is not MainViewModel vm)
             return;
         _closeGuard.OnClosing(e, vm.IsWorkRunning,
-            caption: "Backup in progress",
+            title: "Backup in progress",
             message: $"{vm.RunningWorkDescription} is still running.\n\nClosing PostgresBackup now will cancel it, and the incomplete backup file will be deleted.",
-            cancelAsync: () => vm.CancelWorkAsync(TimeSpan.FromSeconds(15)));
+            cancelAndWait: () => vm.CancelWorkAsync(TimeSpan.FromSeconds(15)));
     }
 
     public static readonly IValueConverter BoolText = new FuncValueConverter<bool, string, string>(

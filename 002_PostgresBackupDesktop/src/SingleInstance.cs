@@ -30,7 +30,7 @@ public sealed class SingleInstance : IDisposable
         var key = Key(settingsPath);
         var pipeName = "PostgresBackup." + key;
         // The lock sits beside the settings file, so each settings folder has its own interlock.
-        var lockPath = Path.Combine(Path.GetDirectoryName(settingsPath)!, "app.lock");
+        var lockPath = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(settingsPath))!, "app.lock");
         try
         {
             // Kept open for the life of the process; FileShare.None is the whole interlock.

@@ -118,6 +118,8 @@ public sealed class TrayIcon : IDisposable
 
     public void NotifyUpdateAvailable(string version, Action open)
     {
+        // Only when the icon exists to click, or the action waits for a later balloon.
+        if (!_icon.Visible) return;
         // Replaces any pending action, so a click on an older balloon now opens this update.
         _onBalloonClick = open;
         _icon.ShowBalloonTip(8000, "PostgresBackup update available",

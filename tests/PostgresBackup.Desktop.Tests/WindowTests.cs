@@ -51,6 +51,9 @@ public class WindowTests
         Assert.IsType<MainViewModel>(window.DataContext);
         Assert.Contains("Set up my first backup", window.GetLogicalDescendants().OfType<Button>().Select(b => b.Content as string));
         Assert.Null(SingleInstance.TryClaim(new SettingsService().SettingsPath));
+        // A bare file name is a settings file in the current folder.
+        using (var claim = SingleInstance.TryClaim("settings.json"))
+            Assert.NotNull(claim);
     }
 
     [AvaloniaFact]
