@@ -22,21 +22,25 @@ public static class OverwriteConfirmation
         // null means the database does not exist, 0 means it exists and is empty, any other value
         // is its table count.
         int? tables;
-        // Any exception skips the dialog and returns true, so the operation goes ahead without a
-        // prompt.
+        // A check that throws leaves the target unknown, so the user is asked with a warning.
+        string? checkFailed = null;
         try { tables = await service.TryCountTablesAsync(target); }
-        catch
+        catch (Exception ex)
         {
-            // The server already answered by refusing the connection, so asking again could
-            // only fail differently. Carry on — the copy itself reports what really happens.
-            return true;
+            tables = null;
+            checkFailed = ex.Message;
         }
 
         var where = PostgresService.DescribeLocation(target.ConnectionString);
         string status;
         DialogIcon icon;
 
-        if (tables is null)
+        if (checkFailed is not null)
+        {
+            status = $"WARNING: the target database couldn't be checked ({checkFailed}). Anything already in it may be overwritten.";
+            icon = DialogIcon.Warning;
+        }
+        else if (tables is null)
         {
             status = "The target database does not exist yet and will be created.";
             icon = DialogIcon.Question;

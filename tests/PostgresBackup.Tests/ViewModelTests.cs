@@ -116,6 +116,21 @@ public sealed class ViewModelTests : IDisposable
     }
 
     [Fact]
+    public async Task A_target_that_cannot_be_checked_is_asked_about_before_it_is_overwritten()
+    {
+        var (vm, _) = Start();
+        _ui.ConnectionEdit = m => { TypeServer(m); m.Password = "wrong"; return true; };
+        await vm.AddConnectionCommand.ExecuteAsync(null);
+        _ui.ConfirmAnswer = false;
+        CloneViewModel? clone = null;
+        _ui.Clone = c => { clone = c; c.Source.DatabaseName = "postgres"; c.Target.DatabaseName = "pgb_vm_unchecked"; c.CloneAsync().GetAwaiter().GetResult(); };
+
+        await vm.CloneCommand.ExecuteAsync(null);
+
+        Assert.Equal("Clone cancelled.", clone!.ToolsInfo);
+    }
+
+    [Fact]
     public async Task The_log_filters_by_level_and_search()
     {
         var (vm, ctx) = Start();
