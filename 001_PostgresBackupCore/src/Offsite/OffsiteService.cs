@@ -160,7 +160,8 @@ public sealed class OffsiteService
             progress?.Report($"Copying the {tiers} backup offsite…");
             // Large files report every few percent rather than per chunk (tens to
             // hundreds of callbacks otherwise; on a UI consumer hundreds of tiny marshals).
-            var lastReported = -1;
+            // Band -1, so the first callback reports even below 5 percent.
+            var lastReported = -5;
             var reporter = new Progress<long>(sent =>
             {
                 // The percent is taken against the size read before the upload, and an empty file
