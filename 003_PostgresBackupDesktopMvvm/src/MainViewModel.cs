@@ -163,13 +163,13 @@ public class MainViewModel : ViewModelBase
             var jobs = Jobs.ToList();
             if (!Confirm($"Run all {jobs.Count} backup job(s) now?", "Run All Backups")) return;
             var failed = new List<string>();
-            var ran = 0;
+            var i = 0;
             BeginWork($"Running {jobs.Count} backups", "Starting…");
             try
             {
                 // The token is checked before each job, so after Cancel the remaining jobs are not
                 // started.
-                for (int i = 0; i < jobs.Count && !WorkToken.IsCancellationRequested; i++, ran++)
+                for (; i < jobs.Count && !WorkToken.IsCancellationRequested; i++)
                 {
                     BusyTitle = $"Backing up {i + 1} of {jobs.Count}: '{jobs[i].Name}'";
                     BackupRecord record = await _ctx.Scheduler.RunNowAsync(jobs[i], WorkProgress, WorkToken);
@@ -177,8 +177,8 @@ public class MainViewModel : ViewModelBase
                     // A failed job is recorded and the loop moves on to the next one.
                     if (!record.Succeeded) failed.Add(jobs[i].Name);
                 }
-                Status = ran < jobs.Count
-                    ? $"Run All cancelled: {ran - failed.Count} of {jobs.Count} backups succeeded, {jobs.Count - ran} not started."
+                Status = i < jobs.Count
+                    ? $"Run All cancelled: {i - failed.Count} of {jobs.Count} backups succeeded, {jobs.Count - i} not started."
                     : failed.Count == 0
                     ? $"All {jobs.Count} backups completed successfully."
                     : $"{jobs.Count - failed.Count} of {jobs.Count} backups succeeded. Failed: {string.Join(", ", failed)}";
