@@ -5,7 +5,7 @@ using PostgresBackup.Core.Services;
 namespace PostgresBackup.Core.Offsite;
 
 /// <summary>
-/// Copies a finished backup file to an off-server place (spec §5.4) and handles
+/// Copies a finished backup file to an off-server place and handles
 /// the copy's thinning: a grandfather-father-son tower — weekly, monthly, yearly —
 /// with a separate count per level. A backup can qualify for several levels at
 /// once; the remote copy is deleted once no level wants it any more, so with the
@@ -25,7 +25,7 @@ public sealed class OffsiteService
     /// <summary>
     /// ISO 8601 week number (202621 = 2026, week 21), written so comparing with &gt; works.
     /// The year isn't always the calendar year (31 Dec 2025 is week 1 of 2026), so it
-    /// uses GetYear rather than taken.Year.
+    /// uses GetYear rather than t.Year.
     /// </summary>
     private static long Week(DateTime t) => ISOWeek.GetYear(t) * 100 + ISOWeek.GetWeekOfYear(t);
 
@@ -216,7 +216,7 @@ public sealed class OffsiteService
         // if the process dies between upload and deletion, the next backup cleans up.
         var expired = SelectExpired(resolved, existing.Append(copy));
         var deleted = new List<string>();
-        var cleanupWarning = (string?)null;
+        string? cleanupWarning = null;
 
         // Deletions run one at a time. A failure skips that copy and the loop goes on; only
         // cancellation stops it.

@@ -5,7 +5,7 @@ using PostgresBackup.Core.Models;
 
 namespace PostgresBackup.Core.Offsite;
 
-/// <summary>The part of a copy off this machine that goes to a storage provider (spec §5.4).</summary>
+/// <summary>The part of a copy off this machine that goes to a storage provider.</summary>
 public interface IOffsiteStore
 {
     /// <summary>Fails with <see cref="OffsiteException"/> rather than anything provider-shaped.</summary>

@@ -179,8 +179,8 @@ public sealed class UpdateService
 
         var trimmed = text.Trim().TrimStart('v', 'V');
         // Only the first separator counts: "1.2.3-beta-2" becomes "1.2.3", and "2 rc" becomes "2".
-        var dash = trimmed.IndexOfAny(new[] { '+', '-', ' ' });
-        if (dash >= 0) trimmed = trimmed[..dash];
+        var separator = trimmed.IndexOfAny(new[] { '+', '-', ' ' });
+        if (separator >= 0) trimmed = trimmed[..separator];
         // System.Version needs at least two parts ("1.2"); pad one out rather than
         // rejecting a perfectly sensible "v2".
         if (!Version.TryParse(trimmed.Contains('.') ? trimmed : trimmed + ".0", out var parsed))
@@ -261,14 +261,14 @@ public sealed class UpdateService
             // The file is hashed while it is written, in one pass. Both streams close before the
             // checksum comparison, so the handle is released by the time the catch deletes the
             // file.
-            await using (var source2 = await response.Content.ReadAsStreamAsync(ct))
+            await using (var body = await response.Content.ReadAsStreamAsync(ct))
             await using (var target = new FileStream(destination, FileMode.Create, FileAccess.Write,
                              FileShare.None, 81920, useAsync: true))
             {
                 var buffer = new byte[81920];
                 long done = 0;
                 int read;
-                while ((read = await source2.ReadAsync(buffer, ct)) > 0)
+                while ((read = await body.ReadAsync(buffer, ct)) > 0)
                 {
                     await target.WriteAsync(buffer.AsMemory(0, read), ct);
                     hash.AppendData(buffer, 0, read);
