@@ -19,14 +19,14 @@ namespace PostgresBackup.Desktop;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_5
+    private partial class ShellTemplate
     {
         /// <summary>
         /// Builds the shell template. The page list comes from the templated control's items, and
         /// the middle area shows its selected content. Returns the root grid without attaching it
         /// anywhere.
         /// </summary>
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             // Literal values are applied at template priority, so a local value set on any part
             // later still overrides them. The data bindings made with Bind use their own default

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace PostgresBackup.Desktop;
-
-public partial class MainWindow : Window
-{
-}
