@@ -58,20 +58,20 @@ public static class BackgroundService
     /// </summary>
     public static Task<bool> InstallAsync() => RunElevatedAsync(
         $"sc create {ServiceName} binPath= \"\\\"{ServiceExePath}\\\"\" start= delayed-auto DisplayName= \"{DisplayName}\"",
-        $"sc description PostgresBackup \"{Description}\"",
+        $"sc description {ServiceName} \"{Description}\"",
         // Restart after a failure: after a minute twice, then after five minutes.
         // The failure count resets after a day.
-        "sc failure PostgresBackup reset= 86400 actions= restart/60000/restart/60000/restart/300000",
-        "sc start PostgresBackup"
+        $"sc failure {ServiceName} reset= 86400 actions= restart/60000/restart/60000/restart/300000",
+        $"sc start {ServiceName}"
     );
 
-    public static Task<bool> StartAsync() => RunElevatedAsync("sc start PostgresBackup");
+    public static Task<bool> StartAsync() => RunElevatedAsync($"sc start {ServiceName}");
 
-    public static Task<bool> StopAsync() => RunElevatedAsync("sc stop PostgresBackup");
+    public static Task<bool> StopAsync() => RunElevatedAsync($"sc stop {ServiceName}");
 
     public static Task<bool> UninstallAsync() => RunElevatedAsync(
-        "sc stop PostgresBackup",
-        "sc delete PostgresBackup"
+        $"sc stop {ServiceName}",
+        $"sc delete {ServiceName}"
     );
 
     /// <summary>

@@ -18,9 +18,8 @@ public partial class CloneWindow : DialogWindow
     /// Creates a Clone Database dialog window.
     /// </summary>
     public CloneWindow()
-        : base()
     {
-        this.InitializeComponent();
+        InitializeComponent();
         _closeGuard = new CloseWhileBusyGuard(this);
     }
 

@@ -6,6 +6,7 @@
 // data folder: no file = not installed; a live process with the id it holds = running.
 // Deleted backups are moved into a "trash" folder inside the data folder.
 using System.Diagnostics;
+using PostgresBackup.Core.Services;
 using PostgresBackup.Desktop.Mvvm;
 
 namespace PostgresBackup.Stubs;
@@ -59,7 +60,7 @@ public sealed class ServiceHostStandIn : IPlatform
             if (!Path.GetFileNameWithoutExtension(info.FileName).Equals("dotnet", StringComparison.OrdinalIgnoreCase))
                 info.FileName = "dotnet";
             info.ArgumentList.Add(ServiceDll);
-            info.Environment["POSTGRESBACKUP_DATA"] = _dataDirectory;
+            info.Environment[SettingsService.DataDirectoryVariable] = _dataDirectory;
             var service = Process.Start(info);
             File.WriteAllText(PidFile, service?.Id.ToString() ?? "");
             LastServiceError = null;
