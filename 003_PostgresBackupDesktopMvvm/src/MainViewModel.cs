@@ -298,7 +298,7 @@ public class MainViewModel : ViewModelBase
             // Turning it off never asks.
             if (!_ctx.Model.SchedulerEnabled && _ctx.License.GetStatus() == LicenseStatus.Expired)
             {
-                OpenUnlock($"Scheduled backups need a license once the {14}-day scheduling trial is over. "
+                OpenUnlock($"Scheduled backups need a license once the {LicenseService.TrialDays}-day scheduling trial is over. "
                            + "Manual backups, restores and clones are free forever and keep working without one.");
                 if (_ctx.License.GetStatus() == LicenseStatus.Expired) return;
             }

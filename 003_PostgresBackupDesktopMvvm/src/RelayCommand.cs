@@ -18,7 +18,7 @@ public class RelayCommand : ICommand
     /// A null canExecute stays null rather than being wrapped, so CanExecute still reports true.
     /// </summary>
     public RelayCommand(Action execute, Func<bool> canExecute = null)
-        : this(_ => execute(), canExecute == null ? null : (Func<object, bool>)(_ => canExecute()))
+        : this(_ => execute(), canExecute == null ? null : _ => canExecute())
     {
     }
 
