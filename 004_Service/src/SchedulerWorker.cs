@@ -18,7 +18,7 @@ public sealed class SchedulerWorker : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         var settings = new SettingsService();
-        var log = new Logger(settings.LogsDirectory, "postgback-service");
+        var log = new Logger(settings.LogsDirectory, Logger.ServicePrefix);
         var scheduler = new BackupScheduler(new PostgresService(log), settings, log)
         {
             // Follow the scheduler on/off switch stored in the settings.
